@@ -1,0 +1,462 @@
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.XPath;
+using Assimp;
+using Newtonsoft.Json.Linq;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Processing;
+using Image = SixLabors.ImageSharp.Image;
+
+namespace mviewExtractor;
+
+internal class Program
+{
+    private static string ReadCStr(BinaryReader br)
+    {
+        var bytes = Array.Empty<byte>();
+        const byte nullByte = 0;
+        while (true)
+        {
+            var character = br.ReadByte();
+            if (character == nullByte) break;
+            Array.Resize(ref bytes, bytes.Length + 1);
+            bytes[bytes.GetUpperBound(0)] = character;
+        }
+
+        return Encoding.UTF8.GetString(bytes);
+    }
+
+    private static byte[]? Decompress(byte[] data, uint ouSize)
+    {
+        var arrU = new byte[ouSize];
+        var num1 = 0;
+        var numArray1 = new int[4096];
+        var numArray2 = new int[4096];
+        var num2 = 256;
+        var length = data.Length;
+        var num3 = 0;
+        var num4 = 1;
+        var num5 = data[0];
+        arrU[num1] = (byte)num5;
+        num1++;
+        long indx = 1;
+        while (indx + (indx >> 1) + 1 < length)
+        {
+            var num6 = data[(int)(uint)(indx + (indx >> 1))];
+            var num7 = data[(int)(uint)(indx + (indx >> 1) + 1)];
+            int num8;
+            if ((indx & 1L) == 1L)
+                num8 = num6 >> 4 | num7 << 4;
+            else
+                num8 = num6 | (num7 & 15) << 8;
+
+            var num9 = num8;
+            int num10;
+            int num11;
+            if (num9 < num2)
+            {
+                if (256 > num9)
+                {
+                    num10 = num1;
+                    num11 = 1;
+                    arrU[num1] = Convert.ToByte(num9);
+                    ++num1;
+                }
+                else
+                {
+                    num10 = num1;
+                    num11 = numArray2[num9];
+                    var num12 = numArray1[num9];
+                    for (var index = num12; index < num12 + num11; ++index)
+                    {
+                        arrU[num1] = arrU[index];
+                        ++num1;
+                    }
+                }
+            }
+            else
+            {
+                if (num9 != num2) break;
+
+                num10 = num1;
+                num11 = num4 + 1;
+                var num13 = num3;
+                for (var index = num3; index < num13 + num4; ++index)
+                {
+                    arrU[num1] = arrU[index];
+                    ++num1;
+                }
+
+                arrU[num1] = arrU[num3];
+                ++num1;
+            }
+
+            numArray1[num2] = num3;
+            numArray2[num2] = num4 + 1;
+            ++num2;
+            num3 = num10;
+            num4 = num11;
+            if (4096 <= num2) num2 = 256;
+
+            ++indx;
+        }
+
+        return num1 == ouSize ? arrU : null;
+    }
+
+    private static void Main(string[] args)
+    {
+        if (args.Length == 0) return;
+        var input = args[0];
+        if (!File.Exists(input)) return;
+        var folder = Path.Combine(Environment.CurrentDirectory, Path.GetFileNameWithoutExtension(input));
+        var scenePath = Path.Combine(folder, "scene.json");
+        var masterMtlPath = Path.Combine(folder, "master.mtl");
+        var modelObjPath = Path.Combine(folder, "model.obj");
+        var modelDaePath = Path.Combine(folder, "model.dae");
+        try
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+        }
+        catch (Exception)
+        {
+            return;
+        }
+
+        try
+        {
+            using var fs = new FileStream(input, FileMode.Open);
+            using var br = new BinaryReader(fs);
+            var length = fs.Length;
+            while (fs.Position < length)
+            {
+                var fileNameStr = ReadCStr(br);
+                ReadCStr(br);
+                var dCompressed = br.ReadUInt32();
+                var sizeCompressed = br.ReadUInt32();
+                var ouSize = br.ReadUInt32();
+                var dataRaw = br.ReadBytes((int)sizeCompressed);
+                if (dCompressed == 1)
+                    dataRaw = Decompress(dataRaw, ouSize);
+                if (dataRaw != null)
+                {
+                    var outPath = Path.Combine(folder, fileNameStr);
+                    var dir = Path.GetDirectoryName(outPath);
+                    if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
+                    File.WriteAllBytes(outPath, dataRaw);
+                }
+            }
+        }
+        catch (Exception)
+        {
+            return;
+        }
+
+        try
+        {
+            string[] imageExtensions = { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tga" };
+
+            foreach (var imgPath in Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
+                         .Where(f => imageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())))
+                try
+                {
+                    using var img = Image.Load(imgPath);
+                    img.Mutate(x => x.Flip(FlipMode.Vertical));
+                    img.Save(imgPath);
+                }
+                catch (Exception)
+                {
+                }
+        }
+        catch (Exception)
+        {
+        }
+
+
+        if (!File.Exists(scenePath)) return;
+        var json = JObject.Parse(File.ReadAllText(scenePath));
+
+        var scene = new Scene();
+        scene.RootNode = new Assimp.Node("RootNode");
+
+        var materialsList = new List<Assimp.Material>();
+        var matNameToIndex = new Dictionary<string, int>();
+
+        using (var mtlWriter = new StreamWriter(masterMtlPath))
+        {
+            foreach (var m in json["materials"] ?? new JArray())
+            {
+                var matName = m["name"]?.ToString() ?? "UnnamedMaterial";
+                var texName = m["albedoTex"]?.ToString() ?? "";
+                var absoluteTexPath = Path.Combine(folder, texName);
+
+                mtlWriter.WriteLine($"newmtl {matName}");
+                mtlWriter.WriteLine($"map_Ka {texName}");
+                mtlWriter.WriteLine($"map_Kd {texName}");
+                mtlWriter.WriteLine();
+
+                var assimpMat = new Assimp.Material { Name = matName };
+
+                if (!string.IsNullOrEmpty(texName) && File.Exists(absoluteTexPath))
+                    assimpMat.AddProperty(new MaterialProperty("$tex.file", texName,
+                        TextureType.Diffuse, 0));
+
+                assimpMat.AddProperty(new MaterialProperty("$clr.diffuse", new Color4D(1.0f, 1.0f, 1.0f, 1.0f)));
+
+                materialsList.Add(assimpMat);
+                matNameToIndex[matName] = materialsList.Count - 1;
+            }
+        }
+
+        scene.Materials.AddRange(materialsList);
+
+        uint globalVertexOffset = 0;
+        uint globalUvOffset = 0;
+        uint globalNormalOffset = 0;
+
+        using (var objWriter = new StreamWriter(modelObjPath))
+        {
+            objWriter.WriteLine("mtllib master.mtl");
+            foreach (var meshInfo in json["meshes"] ?? new JArray())
+            {
+                var name = meshInfo["name"]?.ToString() ?? "UnnamedMesh";
+                var bin = meshInfo["file"]?.ToString() ?? "";
+                var binPath = Path.Combine(folder, bin);
+
+                var wireCount = (uint?)meshInfo["wireCount"] ?? 0;
+                var vCount = (uint?)meshInfo["vertexCount"] ?? 0;
+                var secondaryTexCoordSize = (int?)meshInfo["secondaryTexCoord"] ?? 0;
+                var vertexColorSize = (int?)meshInfo["vertexColor"] ?? 0;
+                var indexSize = (int?)meshInfo["indexTypeSize"] ?? 2;
+
+                var stride = 32;
+                if (vertexColorSize > 0) stride += 4;
+                if (secondaryTexCoordSize > 0) stride += 8;
+
+                var meshFaces = Array.Empty<object[]>();
+                var meshPositions = Array.Empty<double[]>();
+                var meshUVs = Array.Empty<double[]>();
+                var meshNormals = Array.Empty<double[]>();
+                var meshMatNames = Array.Empty<string>();
+
+                if (!string.IsNullOrEmpty(bin) && File.Exists(binPath))
+                {
+                    using (var fs = new FileStream(binPath, FileMode.Open))
+                    using (var br = new BinaryReader(fs))
+                    {
+                        foreach (var subMesh in meshInfo["subMeshes"] ?? new JArray())
+                        {
+                            var faces = Array.Empty<object>();
+                            var matName = subMesh["material"]?.ToString() ?? "UnnamedMaterial";
+                            var indexCount = (uint?)subMesh["indexCount"] ?? 0;
+
+                            var faceCount = (int)(indexCount * (uint)indexSize / (3 * sizeof(ushort)));
+                            if (indexSize == sizeof(uint))
+                                faceCount = (int)(indexCount * (uint)indexSize / (3 * sizeof(uint)));
+
+                            for (var i = 0; i < faceCount; i++)
+                                if (indexSize == sizeof(ushort))
+                                {
+                                    var face = new int[] { br.ReadUInt16(), br.ReadUInt16(), br.ReadUInt16() };
+                                    Array.Resize(ref faces, faces.Length + 1);
+                                    faces[faces.GetUpperBound(0)] = face;
+                                }
+                                else
+                                {
+                                    var face = new[] { br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32() };
+                                    Array.Resize(ref faces, faces.Length + 1);
+                                    faces[faces.GetUpperBound(0)] = face;
+                                }
+
+                            Array.Resize(ref meshFaces, meshFaces.Length + 1);
+                            meshFaces[meshFaces.GetUpperBound(0)] = faces.ToArray();
+
+                            Array.Resize(ref meshMatNames, meshMatNames.Length + 1);
+                            meshMatNames[meshMatNames.GetUpperBound(0)] = matName;
+                        }
+
+                        // Wire sizesssssss
+                        br.BaseStream.Seek((uint)(wireCount * indexSize), SeekOrigin.Current);
+
+                        // Vertices
+                        for (var i = 0u; i < vCount; i++)
+                        {
+                            var pos = new double[] { br.ReadSingle(), br.ReadSingle(), br.ReadSingle() };
+                            var uv = new double[] { br.ReadSingle(), br.ReadSingle() };
+                            var normal = new[] { 0.0, 0.0, 0.0 };
+                            if (stride >= 32) normal = new double[] { br.ReadSingle(), br.ReadSingle(), br.ReadSingle() };
+
+                            var read = 32;
+                            var remainder = stride - read;
+                            if (remainder > 0)
+                                br.ReadBytes(remainder);
+
+                            Array.Resize(ref meshPositions, meshPositions.Length + 1);
+                            meshPositions[meshPositions.GetUpperBound(0)] = pos;
+                            Array.Resize(ref meshUVs, meshUVs.Length + 1);
+                            meshUVs[meshUVs.GetUpperBound(0)] = uv;
+                            Array.Resize(ref meshNormals, meshNormals.Length + 1);
+                            meshNormals[meshNormals.GetUpperBound(0)] = normal;
+                        }
+                    }
+
+                    objWriter.WriteLine($"\n# Mesh: {name}");
+                    foreach (var p in meshPositions)
+                        objWriter.WriteLine($"v {p[0]} {p[1]} {p[2]}");
+                    foreach (var uv in meshUVs)
+                        objWriter.WriteLine($"vt {uv[0]} {1 - uv[1]}");
+                    foreach (var n in meshNormals)
+                        objWriter.WriteLine($"vn {n[0]} {n[1]} {n[2]}");
+
+                    var subMeshIdx = 0;
+                    foreach (var faces in meshFaces)
+                    {
+                        objWriter.WriteLine($"\ng {name}_{subMeshIdx}");
+                        objWriter.WriteLine("usemtl " + meshMatNames[subMeshIdx]);
+                        foreach (var face in faces)
+                        {
+                            uint[] indices;
+                            if (face is int[] faceInt)
+                                indices = faceInt.Select(x => (uint)x).ToArray();
+                            else
+                                indices = (uint[])face;
+
+                            objWriter.WriteLine(
+                                $"f {indices[0] + 1 + globalVertexOffset}/{indices[0] + 1 + globalUvOffset} {indices[1] + 1 + globalVertexOffset}/{indices[1] + 1 + globalUvOffset} {indices[2] + 1 + globalVertexOffset}/{indices[2] + 1 + globalUvOffset}");
+                        }
+
+                        subMeshIdx++;
+                    }
+
+                    var assimpPositions = meshPositions.Select(v => new Vector3D((float)v[0], (float)v[1], (float)v[2]))
+                        .ToList();
+                    var assimpUVs = meshUVs.Select(v => new Vector3D((float)v[0], 1.0f - (float)v[1], 0.0f)).ToList();
+                    var assimpNormals = meshNormals.Select(n => new Vector3D((float)n[0], (float)n[1], (float)n[2]))
+                        .ToList();
+
+                    var sceneNode = new Assimp.Node(name, scene.RootNode);
+                    scene.RootNode.Children.Add(sceneNode);
+
+                    var subMeshIndex = 0;
+                    foreach (var faces in meshFaces)
+                    {
+                        var matName = meshMatNames[subMeshIndex];
+                        var aMesh = new Assimp.Mesh($"{name}_{subMeshIndex}", PrimitiveType.Triangle);
+
+                        aMesh.Vertices.AddRange(assimpPositions);
+
+                        if (assimpUVs.Count == assimpPositions.Count && assimpUVs.Count > 0)
+                            aMesh.TextureCoordinateChannels[0].AddRange(assimpUVs);
+
+                        if (assimpNormals.Count == assimpPositions.Count && assimpNormals.Count > 0)
+                            aMesh.Normals.AddRange(assimpNormals);
+
+                        foreach (var face in faces)
+                        {
+                            if (face is int[] fInt)
+                                aMesh.Faces.Add(new Face(fInt));
+                            else if (face is uint[] fUint)
+                                aMesh.Faces.Add(new Face(fUint.Select(x => (int)x).ToArray()));
+                        }
+
+                        if (matNameToIndex.ContainsKey(matName)) aMesh.MaterialIndex = matNameToIndex[matName];
+
+                        scene.Meshes.Add(aMesh);
+                        sceneNode.MeshIndices.Add(scene.Meshes.Count - 1);
+                        subMeshIndex++;
+                    }
+
+                    globalVertexOffset += (uint)meshPositions.Length;
+                    globalUvOffset += (uint)meshUVs.Length;
+                    globalNormalOffset += (uint)meshNormals.Length;
+                }
+            }
+        }
+
+        var exportSuccess = false;
+        try
+        {
+            using var assimpContext = new AssimpContext();
+            exportSuccess = assimpContext.ExportFile(scene, modelDaePath, "collada");
+        }
+        catch (Exception)
+        {
+        }
+
+        if (exportSuccess)
+            try
+            {
+                var doc = XDocument.Load(modelDaePath);
+                XNamespace ns = "http://www.collada.org/2005/11/COLLADASchema";
+                var ns1 = new XmlNamespaceManager(new NameTable());
+                ns1.AddNamespace("ns", ns.NamespaceName);
+
+                var idCounter = 0;
+                var mapping = new Dictionary<string, string>();
+                var texCoords = doc.Root?.XPathSelectElements("//ns:mesh//ns:input[@semantic='TEXCOORD']", ns1) ??
+                                Enumerable.Empty<XElement>();
+                foreach (var elem in texCoords)
+                {
+                    var source = (string?)elem.Attribute("source");
+                    if (string.IsNullOrEmpty(source) || !source.StartsWith("#")) continue;
+
+                    var oldId = source.Substring(1);
+                    if (mapping.ContainsKey(oldId)) continue;
+                    var existingSource = doc.Root?.XPathSelectElement($"//ns:source[@id='{oldId}']", ns1);
+                    if (existingSource == null) continue;
+                    var newId = $"EvilUV{idCounter}";
+                    mapping[oldId] = newId;
+
+                    existingSource.SetAttributeValue("id", newId);
+                    var nameAttr = existingSource.Attribute("name");
+                    if (nameAttr != null)
+                        nameAttr.Value = newId;
+                    else
+                        existingSource.SetAttributeValue("name", newId);
+
+                    idCounter++;
+                }
+
+                var allInputs = doc.Root?.XPathSelectElements("//ns:input[@source]", ns1) ??
+                                Enumerable.Empty<XElement>();
+                int updated = 0;
+                foreach (var inputElem in allInputs)
+                {
+                    var source = (string?)inputElem.Attribute("source");
+                    if (string.IsNullOrEmpty(source) || !source.StartsWith("#")) continue;
+
+                    var oldId = source.Substring(1);
+                    if (!mapping.TryGetValue(oldId, out var newId)) continue;
+
+                    inputElem.SetAttributeValue("source", "#" + newId);
+                    updated++;
+                }
+
+                doc.Save(modelDaePath);
+            }
+            catch (Exception)
+            {
+            }
+
+        try
+        {
+            HashSet<string> trashExtensions = new()
+                { ".sig", ".dat", ".json" };
+
+            foreach (var file in Directory.GetFiles(folder))
+            {
+                var ext = Path.GetExtension(file);
+
+                if ((string.IsNullOrEmpty(ext) || trashExtensions.Contains(ext)) &&
+                    Path.GetFileNameWithoutExtension(file) != "model")
+                    File.Delete(file);
+            }
+        }
+        catch (Exception)
+        {
+        }
+    }
+}
