@@ -159,7 +159,8 @@ public class AssimpContext : IDisposable
                 Source($"{id}-positions", mesh.Vertices, "X", "Y", "Z"),
                 mesh.Normals.Count > 0 ? Source($"{id}-normals", mesh.Normals, "X", "Y", "Z") : null,
                 channels.Select(c => Source($"{id}-uv{c.set}", c.uv, "S", "T")),
-                new XElement(Ns + "vertices", new XAttribute("id", $"{id}-vertices"), Input("POSITION", $"{id}-positions")),
+                new XElement(Ns + "vertices", new XAttribute("id", $"{id}-vertices"), new XElement(Ns + "input",
+                    new XAttribute("semantic", "POSITION"), new XAttribute("source", $"#{id}-positions"))),
                 new XElement(Ns + "triangles", new XAttribute("material", $"material-{mesh.MaterialIndex}"),
                     new XAttribute("count", mesh.Faces.Count), inputs,
                     new XElement(Ns + "p", string.Join(" ", mesh.Faces.SelectMany(f => f.Indices))))));
@@ -179,7 +180,7 @@ public class AssimpContext : IDisposable
 
     private static XElement Input(string semantic, string source, int? set = null) =>
         new(Ns + "input", new XAttribute("semantic", semantic), new XAttribute("source", "#" + source),
-            semantic == "POSITION" ? null : new XAttribute("offset", 0), set == null ? null : new XAttribute("set", set));
+            new XAttribute("offset", 0), set == null ? null : new XAttribute("set", set));
 
     private static XElement Source(string id, List<Vector3D> values, params string[] axes) =>
         new(Ns + "source", new XAttribute("id", id),
