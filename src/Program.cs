@@ -143,7 +143,8 @@ internal class Program
                     dataRaw = Decompress(dataRaw, ouSize);
                 if (dataRaw != null)
                 {
-                    var outPath = Path.Combine(folder, fileNameStr);
+                    var outPath = Path.GetFullPath(Path.Combine(folder, fileNameStr));
+                    if (!outPath.StartsWith(folder + Path.DirectorySeparatorChar)) continue;
                     var dir = Path.GetDirectoryName(outPath);
                     if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
                     File.WriteAllBytes(outPath, dataRaw);

@@ -17,11 +17,12 @@ public class ExtractorTests
         Directory.CreateDirectory(Path.Combine(work, "test"));
         File.WriteAllText(Path.Combine(work, "test", "stale.txt"), "old");
 
-        var folder = Extract(work, [Entry("x.txt", Codes(97, 98, 256, 258), true, 7), Entry("sub/dir/y.txt", "stored")]);
+        var folder = Extract(work, [Entry("x.txt", Codes(97, 98, 256, 258), true, 7), Entry("sub/dir/y.txt", "stored"), Entry("../outside.txt", "x")]);
 
         Assert.Equal("abababa", File.ReadAllText(Path.Combine(folder, "x.txt")));
         Assert.Equal("stored", File.ReadAllText(Path.Combine(folder, "sub", "dir", "y.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "stale.txt")));
+        Assert.False(File.Exists(Path.Combine(work, "outside.txt")));
     }
 
     [Fact]
