@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -306,11 +307,11 @@ internal class Program
 
                     objWriter.WriteLine($"\n# Mesh: {name}");
                     foreach (var p in meshPositions)
-                        objWriter.WriteLine($"v {p[0]} {p[1]} {p[2]}");
+                        objWriter.WriteLine(string.Create(CultureInfo.InvariantCulture, $"v {p[0]} {p[1]} {p[2]}"));
                     foreach (var uv in meshUVs)
-                        objWriter.WriteLine($"vt {uv[0]} {1 - uv[1]}");
+                        objWriter.WriteLine(string.Create(CultureInfo.InvariantCulture, $"vt {uv[0]} {1 - uv[1]}"));
                     foreach (var n in meshNormals)
-                        objWriter.WriteLine($"vn {n[0]} {n[1]} {n[2]}");
+                        objWriter.WriteLine(string.Create(CultureInfo.InvariantCulture, $"vn {n[0]} {n[1]} {n[2]}"));
 
                     var subMeshIdx = 0;
                     foreach (var faces in meshFaces)

@@ -16,6 +16,7 @@ internal static class Mview
     public static void Run(string workFolder, params string[] args)
     {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { WorkingDirectory = workFolder };
+        start.Environment["LC_ALL"] = "de_DE.UTF-8"; // a culture whose decimal separator is a comma
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "mviewExtractor.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
