@@ -129,7 +129,7 @@ internal class Program
 
         try
         {
-            using var fs = new FileStream(input, FileMode.Open);
+            using var fs = new FileStream(input, FileMode.Open, FileAccess.Read);
             using var br = new BinaryReader(fs);
             var length = fs.Length;
             while (fs.Position < length)
