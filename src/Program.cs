@@ -141,7 +141,14 @@ internal class Program
                 var ouSize = br.ReadUInt32();
                 var dataRaw = br.ReadBytes((int)sizeCompressed);
                 if (dCompressed == 1)
-                    dataRaw = Decompress(dataRaw, ouSize);
+                    try
+                    {
+                        dataRaw = Decompress(dataRaw, ouSize);
+                    }
+                    catch (IndexOutOfRangeException)
+                    {
+                        dataRaw = null;
+                    }
                 if (dataRaw != null)
                 {
                     var outPath = Path.GetFullPath(Path.Combine(folder, fileNameStr));

@@ -111,9 +111,10 @@ public class ExtractorTests
     [Fact]
     public void Unpack_SkipsACompressedEntryWhoseUnpackedSizeDoesNotMatch()
     {
-        var folder = Extract([Entry("bad.txt", Codes(97, 98, 256, 258), true, 9), Entry("ok.txt", "ok")]);
+        var folder = Extract([Entry("bad.txt", Codes(97, 98, 256, 258), true, 9), Entry("long.txt", Codes(97, 98, 256, 258), true, 5), Entry("ok.txt", "ok")]);
 
         Assert.False(File.Exists(Path.Combine(folder, "bad.txt")));
+        Assert.False(File.Exists(Path.Combine(folder, "long.txt")));
         Assert.Equal("ok", File.ReadAllText(Path.Combine(folder, "ok.txt")));
     }
 }
