@@ -159,8 +159,10 @@ internal class Program
                 }
             }
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Console.Error.WriteLine(e.Message);
+            Environment.ExitCode = 1;
             return;
         }
 
