@@ -28,82 +28,79 @@ internal class Program
         return Encoding.UTF8.GetString(bytes);
     }
 
-    private static byte[]? Decompress(byte[] data, uint ouSize)
+    private static byte[]? Decompress(byte[] data, uint unpackedSize)
     {
-        var arrU = new byte[ouSize];
-        var num1 = 0;
-        var numArray1 = new int[4096];
-        var numArray2 = new int[4096];
-        var num2 = 256;
+        var output = new byte[unpackedSize];
+        var outPos = 0;
+        var entryStarts = new int[4096];
+        var entryLengths = new int[4096];
+        var nextCode = 256;
         var length = data.Length;
-        var num3 = 0;
-        var num4 = 1;
-        var num5 = data[0];
-        arrU[num1] = (byte)num5;
-        num1++;
-        long indx = 1;
-        while (indx + (indx >> 1) + 1 < length)
+        var prevStart = 0;
+        var prevLength = 1;
+        output[outPos] = data[0];
+        outPos++;
+        long codeIndex = 1;
+        while (codeIndex + (codeIndex >> 1) + 1 < length)
         {
-            var num6 = data[(int)(uint)(indx + (indx >> 1))];
-            var num7 = data[(int)(uint)(indx + (indx >> 1) + 1)];
-            int num8;
-            if ((indx & 1L) == 1L)
-                num8 = num6 >> 4 | num7 << 4;
+            var lowByte = data[codeIndex + (codeIndex >> 1)];
+            var highByte = data[codeIndex + (codeIndex >> 1) + 1];
+            int code;
+            if ((codeIndex & 1L) == 1L)
+                code = lowByte >> 4 | highByte << 4;
             else
-                num8 = num6 | (num7 & 15) << 8;
+                code = lowByte | (highByte & 15) << 8;
 
-            var num9 = num8;
-            int num10;
-            int num11;
-            if (num9 < num2)
+            int currentStart;
+            int currentLength;
+            if (code < nextCode)
             {
-                if (256 > num9)
+                if (256 > code)
                 {
-                    num10 = num1;
-                    num11 = 1;
-                    arrU[num1] = Convert.ToByte(num9);
-                    ++num1;
+                    currentStart = outPos;
+                    currentLength = 1;
+                    output[outPos] = Convert.ToByte(code);
+                    ++outPos;
                 }
                 else
                 {
-                    num10 = num1;
-                    num11 = numArray2[num9];
-                    var num12 = numArray1[num9];
-                    for (var index = num12; index < num12 + num11; ++index)
+                    currentStart = outPos;
+                    currentLength = entryLengths[code];
+                    var entryStart = entryStarts[code];
+                    for (var index = entryStart; index < entryStart + currentLength; ++index)
                     {
-                        arrU[num1] = arrU[index];
-                        ++num1;
+                        output[outPos] = output[index];
+                        ++outPos;
                     }
                 }
             }
             else
             {
-                if (num9 != num2) break;
+                if (code != nextCode) break;
 
-                num10 = num1;
-                num11 = num4 + 1;
-                var num13 = num3;
-                for (var index = num3; index < num13 + num4; ++index)
+                currentStart = outPos;
+                currentLength = prevLength + 1;
+                for (var index = prevStart; index < prevStart + prevLength; ++index)
                 {
-                    arrU[num1] = arrU[index];
-                    ++num1;
+                    output[outPos] = output[index];
+                    ++outPos;
                 }
 
-                arrU[num1] = arrU[num3];
-                ++num1;
+                output[outPos] = output[prevStart];
+                ++outPos;
             }
 
-            numArray1[num2] = num3;
-            numArray2[num2] = num4 + 1;
-            ++num2;
-            num3 = num10;
-            num4 = num11;
-            if (4096 <= num2) num2 = 256;
+            entryStarts[nextCode] = prevStart;
+            entryLengths[nextCode] = prevLength + 1;
+            ++nextCode;
+            prevStart = currentStart;
+            prevLength = currentLength;
+            if (4096 <= nextCode) nextCode = 256;
 
-            ++indx;
+            ++codeIndex;
         }
 
-        return num1 == ouSize ? arrU : null;
+        return outPos == unpackedSize ? output : null;
     }
 
     private static void Main(string[] args)
