@@ -133,14 +133,14 @@ internal class Program
             {
                 var fileNameStr = ReadCStr(br);
                 ReadCStr(br);
-                var dCompressed = br.ReadUInt32();
+                var compressedFlag = br.ReadUInt32();
                 var sizeCompressed = br.ReadUInt32();
-                var ouSize = br.ReadUInt32();
+                var unpackedSize = br.ReadUInt32();
                 var dataRaw = br.ReadBytes((int)sizeCompressed);
-                if (dCompressed == 1)
+                if (compressedFlag == 1)
                     try
                     {
-                        dataRaw = Decompress(dataRaw, ouSize);
+                        dataRaw = Decompress(dataRaw, unpackedSize);
                     }
                     catch (IndexOutOfRangeException)
                     {
@@ -399,12 +399,12 @@ internal class Program
             {
                 var doc = XDocument.Load(modelDaePath);
                 XNamespace ns = "http://www.collada.org/2005/11/COLLADASchema";
-                var ns1 = new XmlNamespaceManager(new NameTable());
-                ns1.AddNamespace("ns", ns.NamespaceName);
+                var nsManager = new XmlNamespaceManager(new NameTable());
+                nsManager.AddNamespace("ns", ns.NamespaceName);
 
                 var idCounter = 0;
                 var mapping = new Dictionary<string, string>();
-                var texCoords = doc.Root?.XPathSelectElements("//ns:mesh//ns:input[@semantic='TEXCOORD']", ns1) ??
+                var texCoords = doc.Root?.XPathSelectElements("//ns:mesh//ns:input[@semantic='TEXCOORD']", nsManager) ??
                                 Enumerable.Empty<XElement>();
                 foreach (var elem in texCoords)
                 {
@@ -413,7 +413,7 @@ internal class Program
 
                     var oldId = source.Substring(1);
                     if (mapping.ContainsKey(oldId)) continue;
-                    var existingSource = doc.Root?.XPathSelectElement($"//ns:source[@id='{oldId}']", ns1);
+                    var existingSource = doc.Root?.XPathSelectElement($"//ns:source[@id='{oldId}']", nsManager);
                     if (existingSource == null) continue;
                     var newId = $"EvilUV{idCounter}";
                     mapping[oldId] = newId;
@@ -428,7 +428,7 @@ internal class Program
                     idCounter++;
                 }
 
-                var allInputs = doc.Root?.XPathSelectElements("//ns:input[@source]", ns1) ??
+                var allInputs = doc.Root?.XPathSelectElements("//ns:input[@source]", nsManager) ??
                                 Enumerable.Empty<XElement>();
                 int updated = 0;
                 foreach (var inputElem in allInputs)
