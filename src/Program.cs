@@ -223,7 +223,6 @@ internal class Program
 
         uint globalVertexOffset = 0;
         uint globalUvOffset = 0;
-        uint globalNormalOffset = 0;
 
         using (var objWriter = new StreamWriter(modelObjPath))
         {
@@ -280,7 +279,7 @@ internal class Program
                                 }
 
                             Array.Resize(ref meshFaces, meshFaces.Length + 1);
-                            meshFaces[meshFaces.GetUpperBound(0)] = faces.ToArray();
+                            meshFaces[meshFaces.GetUpperBound(0)] = faces;
 
                             Array.Resize(ref meshMatNames, meshMatNames.Length + 1);
                             meshMatNames[meshMatNames.GetUpperBound(0)] = matName;
@@ -379,7 +378,6 @@ internal class Program
 
                     globalVertexOffset += (uint)meshPositions.Length;
                     globalUvOffset += (uint)meshUVs.Length;
-                    globalNormalOffset += (uint)meshNormals.Length;
                 }
             }
         }
@@ -430,7 +428,6 @@ internal class Program
 
                 var allInputs = doc.Root?.XPathSelectElements("//ns:input[@source]", nsManager) ??
                                 Enumerable.Empty<XElement>();
-                int updated = 0;
                 foreach (var inputElem in allInputs)
                 {
                     var source = (string?)inputElem.Attribute("source");
@@ -440,7 +437,6 @@ internal class Program
                     if (!mapping.TryGetValue(oldId, out var newId)) continue;
 
                     inputElem.SetAttributeValue("source", "#" + newId);
-                    updated++;
                 }
 
                 doc.Save(modelDaePath);
