@@ -285,7 +285,7 @@ internal class Program
                             meshMatNames[meshMatNames.GetUpperBound(0)] = matName;
                         }
 
-                        // Wire sizesssssss
+                        // Skip the wire indices
                         br.BaseStream.Seek((uint)(wireCount * indexSize), SeekOrigin.Current);
 
                         // Vertices
